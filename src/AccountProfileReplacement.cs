@@ -88,3 +88,25 @@ internal static class AccountProfileReplacement
         catch { if (hadProfile && !Directory.Exists(target)) Directory.Move(backup, target); throw; }
     }
 }
+
+/// <summary>
+/// Writes the new store into the staged profile folder as gym.bin, in the form GymServer's
+/// constructor reads: JSON protected for the current Windows user, as Save writes it.
+/// </summary>
+internal static class GymStartupProfileReplacement
+{
+    internal static void StageStore(string folder, Store store)
+    {
+        byte[] clear = System.Text.Encoding.UTF8.GetBytes(GymServer.Json().Serialize(store));
+        File.WriteAllBytes(Path.Combine(folder, "gym.bin"), System.Security.Cryptography.ProtectedData.Protect(clear, null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+    }
+}
+
+/// <summary>
+/// The program keeps no member photos of its own: the new profile starts with an empty
+/// member-photos folder, and the old profile's folder moves to its backup at Apply.
+/// </summary>
+internal static class MemberPhotoStore
+{
+    internal static void StageRemove(string folder, string webRoot) { Directory.CreateDirectory(Path.Combine(folder, "member-photos")); }
+}

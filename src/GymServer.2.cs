@@ -135,7 +135,7 @@ partial class GymServer : IDisposable
                 // Turning automatic updates on runs a check at once, except in demo mode.
                 if (db.automaticUpdates && !demo) GymUpdates.Check(true);
             }
-            return new { automatic = db.automaticUpdates, feed = "https://gym.vendor.example/updates/latest.json" };
+            return new { automatic = db.automaticUpdates, feed = GymDesktopUpdater.Feed };
         }
         if (path == "/api/update/status") return GymUpdates.Status();
         if (path == "/api/update/check") { GymUpdates.Check(db.automaticUpdates); return GymUpdates.Status(); }

@@ -103,6 +103,7 @@ class Device
     public string entryCursor = "";
     public string entryError = "";
     public string entryLastPoll = "";
+    public string[] entrySerialCursor;
     public string[] icons = new string[0];
     public string id = "", name = "", manufacturer = "Hikvision", model = "", location = "", host = "", username = "admin", secret = "", adapter = "hik-sdk", url = "", token = "";
     public string transport = "https", doorRights = "1", planTemplate = "1", levelIds = "", department = "1";
@@ -191,6 +192,16 @@ class VerificationResult
     public bool matched;
     public string[] differences = new string[0];
     public string scope = "ID, name, card, validity, suspension and configured door rights. Biometric enrollment and physical access are not verified.";
+}
+class TerminalBiometricResult
+{
+    public bool enrolled, alreadyPresent;
+    public string message = "";
+}
+class EntryEvent
+{
+    public int major, minor, reader;
+    public string serial = "", time = "", employeeNumber = "";
 }
 class Program
 {

@@ -417,7 +417,7 @@ partial class GymServer : IDisposable {
     /// </summary>
     object ReplaceLocalAccount(string path, Dictionary<string, object> body) {
         if (demo || db.accounts.Count == 0) throw new Exception("Use the setup form to create the first administrator account.");
-        string email = GymEmailRecovery.Email(S(body, "email")); var existing = db.accounts.FirstOrDefault(x => x.email == email);
+        string email = GymEmailRecovery.Email(S(body, "email")); var existing = db.accounts.FirstOrDefault(x => x.recoveryEmail == email);
         if (existing != null) {
             if (path.EndsWith("/send", StringComparison.Ordinal)) return new { alreadyUsed = true, name = existing.name, email = email };
             throw new Exception("This email is already registered. Use Forgot password to request a recovery code.");

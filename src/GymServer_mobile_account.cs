@@ -193,13 +193,14 @@ internal partial class GymServer : IDisposable {
         if(createTokens)foreach(var m in db.members)if(string.IsNullOrEmpty(m.mobileToken)){m.mobileToken=Random(32);changed=true;}
         return changed;}
     void StartOnline(){
-        StartOnlineManagement();
         System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
         if(db.online==null)db.online=new OnlineOptions();
         bool changed=false;
         // The tenant id and agent key are created together, and only once.
         if(db.online.tenantId==""){db.online.tenantId=Guid.NewGuid().ToString("N");db.online.agentKey=Random(32);changed=true;}
         if(IncludeAllOnlineMembers(false)||changed)Save();
+        // The management poll saves the store too, so it starts only after this first save.
+        StartOnlineManagement();
         if(db.online.enabled)Task.Run(()=>OnlineSync());
         // Syncs every second while online is enabled and licensed, holding gate during each sync.
         Task.Run(async()=>{while(!stop){try{lock(gate)if(db.online.enabled&&OnlineLicensed())OnlineSync();}catch{}
@@ -224,4 +225,4 @@ var staffProfiles=db.accounts.Where(a=>a.enabled&&AccountPermissions(a).Any(page
     /// reverse. Only the 30 newest visits are included. For example, a server at UTC+3 reports an
     /// offset of 180 minutes.
     /// </summary>
-    object PortalAccount(Member m,bool includeGym=true){MembershipPlan p=db.plans.Find(x=>x.id==m.plan);int offsetMinutes=(int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes;return new{utcOffsetMinutes=offsetMinutes,gym=includeGym?new{name=string.IsNullOrWhiteSpace(db.gym.name)?"BRARANIX GYM":db.gym.name,logo=db.gym.logo,address=db.gym.address,phone=db.gym.phone}:null,member=new{id=m.id,name=m.name,status=Status(m),plan=p!=null?p.name:m.plan=="30"?"30 days":m.plan=="6m"?"6 months":m.plan=="1y"?"1 year":"Custom expiry",start=m.start,end=m.isPoints?null:m.end,kind=m.isPoints?"points":"time",remaining=m.isPoints?(int?)m.pointsRemaining:null,purchased=m.isPoints?(int?)m.pointsGranted:null,testAccount=m.mobileTest},visits=db.visits.Where(v=>v.member==m.id).OrderByDescending(v=>v.time).Take(30).Select(v=>new{id=v.id,time=v.time,kind=v.kind,remaining=v.remaining,simulated=v.simulated}).ToArray(),notifications=new{enabled=db.online.pushEnabled,available=db.online.pushReady},serverTime=DateTimeOffset.Now.ToString("o")};}}
+    object PortalAccount(Member m,bool includeGym=true){MembershipPlan p=db.plans.Find(x=>x.id==m.plan);int offsetMinutes=(int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes;return new{utcOffsetMinutes=offsetMinutes,gym=includeGym?new{name=string.IsNullOrWhiteSpace(db.gym.name)?"BRARANIX GYM":db.gym.name,logo=db.gym.logo,address=db.gym.address,phone=db.gym.phone}:null,member=new{id=m.id,name=m.name,status=Status(m),plan=p!=null?p.name:m.plan=="30"?"30 days":m.plan=="6m"?"6 months":m.plan=="1y"?"1 year":"Custom expiry",start=m.start,end=m.isPoints?null:m.end,kind=m.isPoints?"points":"time",remaining=m.isPoints?(int?)m.pointsRemaining:null,purchased=m.isPoints?(int?)m.pointsGranted:null,testAccount=m.mobileTest},visits=db.visits.Where(v=>v.memberId==m.id).OrderByDescending(v=>v.time).Take(30).Select(v=>new{id=v.id,time=v.time,kind=v.kind,remaining=v.remaining,simulated=v.simulated}).ToArray(),notifications=new{enabled=db.online.pushEnabled,available=db.online.pushReady},serverTime=DateTimeOffset.Now.ToString("o")};}}

@@ -154,7 +154,7 @@ internal partial class GymServer : IDisposable {
     // only for users with the add page.
     return new { license, demo, user=new {u.name,u.role,permissions=u.role=="admin"?GymPagePermissions.Pages.ToArray():u.permissions??new string[0],canSuspend=GymPagePermissions.CanSuspend(u)}, permissionPages=GymPagePermissions.Pages.ToArray(), nextMemberId=GymPagePermissions.Has(u,"add")?NextMemberId():null,
       members=members.Select(m=>new{m.id,m.name,m.phone,m.card,m.start,m.end,m.plan,isPoints=m.isPoints,pointsRemaining=m.pointsRemaining,pointsGranted=m.pointsGranted,mobileTest=m.mobileTest,m.deviceId,deviceIds=MemberDevices(m),m.methods,hasAccessPassword=!String.IsNullOrEmpty(m.accessPassword),m.suspended,m.sync,m.notes,status=Status(m)}),
-      devices=devices.Select(DeviceView),
+      devices=devices.Select(new ReaderView{server=this,u=u}.Describe),
       syncDeliveries=u.role=="admin"?(db.deliveries??new List<DeliveryRecord>()).Select(r=>new{r.memberId,r.deviceId,r.sentAt,r.checkedAt,r.status,r.message,current=DeliveryCurrent(r)}).ToArray():null,
       mobile=u.role=="admin"?MobileConfig():null,
       memberPortalEnabled=db.mobile!=null && db.mobile.enabled,

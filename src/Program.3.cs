@@ -123,7 +123,7 @@ void Accept(){while(!stop){try{TcpClient c=listener.AcceptTcpClient();Task.Run((
                     if(user==null){Reply(s,401,"application/json","{\"error\":\"Sign in to continue.\"}");return;}
                     // Sign-out ends every in-memory session and every remembered sign-in for this
                     // user name, in all browsers, then expires the cookie with Max-Age=0.
-                    if(path=="/api/logout"){ForgetGymRememberedSignIns(user.name);foreach(var stale in sessions.Where(x=>x.Value.user==user.name).Select(x=>x.Key).ToArray())sessions.Remove(stale);Reply(s,200,"application/json","{}","Set-Cookie: gym_session=; Path=/; HttpOnly; SameSite=Strict; Max-Age=0\r\n");return;}
+                    if(path=="/api/logout"){ForgetGymRememberedSignIns(user.name);foreach(var stale in sessions.Where(x=>x.Value.name==user.name).Select(x=>x.Key).ToArray())sessions.Remove(stale);Reply(s,200,"application/json","{}","Set-Cookie: gym_session=; Path=/; HttpOnly; SameSite=Strict; Max-Age=0\r\n");return;}
                     // All remaining routes go to Operation, and its result is serialised as the
                     // reply body.
                     Reply(s,200,"application/json; charset=utf-8",Json().Serialize(Operation(path,input,user)));
@@ -324,6 +324,8 @@ void Accept(){while(!stop){try{TcpClient c=listener.AcceptTcpClient();Task.Run((
     /// </summary>
     static string[] Names(Dictionary<string,object> b){object value;if(!b.TryGetValue("doorNames",out value))return new string[0];var source=value as System.Collections.IEnumerable;return source==null?new string[0]:source.Cast<object>().Select(x=>Convert.ToString(x).Trim()).ToArray();}
     static bool IsVendor(Device d) { return new[]{"dahua-sdk","hik-sdk","hik-isapi","akuvox"}.Contains(d.adapter); }
+    static bool SupportsMethod(Device d,string method){return !new DeviceCapabilities{d=d}.IsMissing(method);}
+    string StaffRole(string name){Account a=db.accounts.Find(new EnabledAccountByName{name=name}.Matches);return a==null?"":a.role;}
     /// <summary>
     /// stop is set before the listener stops, so the accept loop exits instead of continuing.
     /// Vendor cleanup waits for gate, so it never runs in the middle of a POST.
