@@ -295,12 +295,11 @@ partial class GymServer : IDisposable
             // by `Log` is removed, so memory matches the file on disk.
             try { Save(); }
             catch { target.salt = oldSalt; target.hash = oldHash; db.history.RemoveAt(db.history.Count - 1); throw; }
-            // After a successful reset, remembered sign-ins, open sessions and failed-attempt
-            // counters (keys starting with "name|") for the account are dropped, so only the new
-            // password works.
+            // After a successful reset, remembered sign-ins, open sessions and the failed-attempt
+            // counter (kept under the account name) are dropped, so only the new password works.
             ForgetGymRememberedSignIns(target.name);
             foreach (string sid in sessions.Where(x => x.Value.name == target.name).Select(x => x.Key).ToArray()) sessions.Remove(sid);
-            foreach (string key in failures.Keys.Where(k => k.StartsWith(target.name + "|", StringComparison.Ordinal)).ToArray()) failures.Remove(key);
+            failures.Remove(target.name);
             GymRecovery.Clear();
             return new { message = "Password reset. Sign in with your new password." };
         }
