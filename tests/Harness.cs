@@ -14,11 +14,13 @@ using System.Text;
 sealed class Harness : IDisposable
 {
     internal readonly string Data = Path.Combine(Path.GetTempPath(), "gym-test-" + Guid.NewGuid().ToString("N"));
-    internal readonly int Port = FreePort();
-    internal readonly GymServer Server;
+    internal int Port = FreePort();
+    internal GymServer Server;
     internal string Cookie = "";
     internal static readonly string Web = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Web");
     internal Harness(bool demo = false) { Server = new GymServer(Web, Data, Port, demo); }
+    /// <summary>Stops the server and starts the program again on the same data folder.</summary>
+    internal void Restart() { Server.Dispose(); Port = FreePort(); Cookie = ""; Server = new GymServer(Web, Data, Port, false); }
     internal static int FreePort()
     {
         for (;;)

@@ -43,10 +43,9 @@ static class StandIns
     internal static Process Start(string file, string args, int port, string host = "127.0.0.1")
     {
         Directory.CreateDirectory(Temp);
-        var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = Root, RedirectStandardOutput = true, RedirectStandardError = true });
-        p.OutputDataReceived += delegate { }; p.ErrorDataReceived += delegate { };
-        p.BeginOutputReadLine(); p.BeginErrorReadLine();
-        AppDomain.CurrentDomain.ProcessExit += delegate { try { p.Kill(); } catch { } };
+        // tests/run ends every process whose command line names the Temp folder.
+        var log = Path.Combine(Temp, Path.GetFileName(file) + "-" + port + ".log");
+        var p = Process.Start(new ProcessStartInfo("bash", "-c \"exec " + file + " " + args + " > " + log + " 2>&1 # " + Temp + "\"") { UseShellExecute = false, WorkingDirectory = Root });
         for (int i = 0; i < 100; i++)
         {
             try { using (var c = new TcpClient(host, port)) return p; } catch (SocketException) { }
