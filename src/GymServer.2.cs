@@ -599,7 +599,7 @@ partial class GymServer : IDisposable
     {
         if (!string.IsNullOrEmpty(db.online.verifiedAthleteUrl)) return db.online.verifiedAthleteUrl;
         Uri adminUrl, api;
-        if (!Uri.TryCreate(db.online.url, UriKind.Absolute, out adminUrl) || !Uri.TryCreate(db.online.loginUrl, UriKind.Absolute, out api) || adminUrl.Scheme != "https" || adminUrl.Host != "gym.vendor.example" || adminUrl.Port != 443 || api.Scheme != "https" || api.Host != adminUrl.Host || api.Port != 443 || api.UserInfo != "" || api.Fragment != "") return null;
+        if (!Uri.TryCreate(db.online.url, UriKind.Absolute, out adminUrl) || !Uri.TryCreate(db.online.loginUrl, UriKind.Absolute, out api) || adminUrl.Scheme != "https" || adminUrl.Host != "gym-service.example" || adminUrl.Port != 443 || api.Scheme != "https" || api.Host != adminUrl.Host || api.Port != 443 || api.UserInfo != "" || api.Fragment != "") return null;
         string site = "";
         // Reads `site` from the login URL's query, and the last one wins. For "?a=1&site=north-1"
         // the site is "north-1", which must then pass the 1–32 character pattern.

@@ -68,7 +68,7 @@ class OnlineOptions
     public bool pushReady, pushEnabled;
     public List<string> executedJobs = new List<string>();
     public string tenantId = "", agentKey = "";
-    public string url = "https://club-portal.example";
+    public string url = "https://gym-service.example";
     public string lastSync = "", lastContact = "", lastError = "";
     public string adminName = "", adminSalt = "", adminHash = "";
     public long revision;

@@ -132,7 +132,7 @@ internal partial class GymServer : IDisposable {
     /// and does not start or end with a hyphen; any other slug yields "". For example, "my-gym"
     /// passes and "-gym" fails.
     /// </summary>
-    static string ClubPortalFromSlug(string slug){return Regex.IsMatch(slug??"",@"\A[a-z0-9][a-z0-9-]{1,30}[a-z0-9]\z")?"https://"+slug+".portal.example/":"";}
+    static string ClubPortalFromSlug(string slug){return Regex.IsMatch(slug??"",@"\A[a-z0-9][a-z0-9-]{1,30}[a-z0-9]\z")?"https://"+slug+".gym.vendor.example/":"";}
     /// <summary>
     /// Needs a check the online service granted within the last 90 seconds, with up to 10 seconds
     /// of clock skew ahead. The licence file on disk must still hash to the digest stored at that
