@@ -21,4 +21,21 @@ public class StartTests
             Assert.Equal(false, ((Dictionary<string, object>)h.Post("/api/state")["license"])["active"]);
         }
     }
+
+    [Fact]
+    public void DashboardPageAndKeyAreServed()
+    {
+        using (var h = new Harness())
+        {
+            var open = h.Http("GET", "/api/open");
+            Assert.Equal(302, open.Item1);
+            var page = h.Http("GET", "/");
+            Assert.Contains("src=\"/app.js\"", page.Item2);
+            Assert.Contains("X-Gym-Key", h.Http("GET", "/app.js").Item2);
+            Assert.Equal(403, h.Http("GET", "/api/dashboard-key").Item1);
+            var reconnect = h.Http("GET", "/api/dashboard-key", null, new Dictionary<string, string> { { "X-Gym-Reconnect", "1" } });
+            Assert.Equal(h.Server.Key, Harness.Parse(reconnect.Item2)["key"]);
+            Assert.Equal(404, h.Http("GET", "/../gym.bin").Item1);
+        }
+    }
 }
