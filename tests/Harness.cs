@@ -67,7 +67,8 @@ sealed class Harness : IDisposable
     }
     internal static Session Admin() { return new Session { name = "admin", role = "admin", permissions = GymPagePermissions.Pages, expires = DateTime.UtcNow.AddHours(1) }; }
     /// <summary>Runs a job the way Operation hands it to OperationCore, past the licence check.</summary>
-    internal Dictionary<string, object> Core(string path, object body, Session user = null)
+    internal Dictionary<string, object> Core(string path, object body, Session user = null) { return (Dictionary<string, object>)CoreValue(path, body, user); }
+    internal object CoreValue(string path, object body, Session user = null)
     {
         user = user ?? Admin();
         var input = Parse(Serialize(body));
@@ -81,7 +82,7 @@ sealed class Harness : IDisposable
             }
             finally { user.pagePermissionAuthorized = false; }
         }
-        return Parse(Serialize(result));
+        return GymServer.Json().DeserializeObject(Serialize(result));
     }
     internal object Call(string name, params object[] args)
     {

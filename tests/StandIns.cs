@@ -25,6 +25,13 @@ static class StandIns
         return Start("/usr/bin/python3", "-m aiosmtpd -n -l localhost:2525 --tlscert stubs/out/server.crt --tlskey stubs/out/server.key -c aiosmtpd.handlers.Mailbox " + SmtpMail, 2525);
     });
     internal static void Maker() { maker.Value.ToString(); }
+    /// <summary>A Hikvision terminal stand-in on free ports, ISAPI and SDK, with the given account.</summary>
+    internal static int[] Hikvision(string password)
+    {
+        int isapi = Harness.FreePort(), sdk = Harness.FreePort();
+        Start("python3", "stubs/hikvision_terminal.py --port " + isapi + " --sdk-port " + sdk + " --password " + password, isapi);
+        return new[] { isapi, sdk };
+    }
     internal static void Smtp() { smtp.Value.ToString(); }
     static string FindRoot()
     {
@@ -43,9 +50,10 @@ static class StandIns
     internal static Process Start(string file, string args, int port, string host = "127.0.0.1")
     {
         Directory.CreateDirectory(Temp);
-        // tests/run ends every process whose command line names the Temp folder.
+        // tests/run ends every process listed in the pids file when the run ends.
         var log = Path.Combine(Temp, Path.GetFileName(file) + "-" + port + ".log");
-        var p = Process.Start(new ProcessStartInfo("bash", "-c \"exec " + file + " " + args + " > " + log + " 2>&1 # " + Temp + "\"") { UseShellExecute = false, WorkingDirectory = Root });
+        var p = Process.Start(new ProcessStartInfo("bash", "-c \"exec " + file + " " + args + " > " + log + " 2>&1\"") { UseShellExecute = false, WorkingDirectory = Root });
+        File.AppendAllText(Path.Combine(Temp, "pids"), p.Id + "\n");
         for (int i = 0; i < 100; i++)
         {
             try { using (var c = new TcpClient(host, port)) return p; } catch (SocketException) { }
