@@ -69,4 +69,23 @@ public class HikvisionTests
             Assert.Equal("The device refused the account. Check the username and password.", Assert.Throws<Exception>(() => VendorSdk.Test(wrong)).Message);
         }
     }
+
+    [Fact]
+    public void SdkDeviceThroughHcNetSdkAndSelfTest()
+    {
+        var ports = StandIns.Hikvision("sdk-pass-2");
+        using (var h = new Harness())
+        {
+            var id = Device(h, "hik-sdk", ports[1], "sdk-pass-2");
+            Assert.Contains("through HCNetSDK", (string)h.Core("/api/connection/test", new { deviceId = id })["message"]);
+            h.Core("/api/member/save", new { id = "1001", name = "Rana Aziz", methods = new[] { "card", "password" }, card = "777001", accessPassword = "4321", start = "2026-01-01T08:00", end = "2027-01-01T08:00", plan = "30", deviceIds = new[] { id } });
+            Assert.Equal("verified", h.Core("/api/member/sync", new { id = "1001", deviceId = id })["status"]);
+            h.Core("/api/door/open", new { deviceId = id, doorId = "1", seconds = "3", confirm = "true" });
+            var wrong = new Device { id = "x", adapter = "hik-sdk", host = "127.0.0.1", port = ports[1], username = "admin", secret = "wrong", doorCount = 1 };
+            Assert.Equal("The device refused the SDK account. Check the username and password.", Assert.Throws<Exception>(() => VendorSdk.Test(wrong)).Message);
+            var report = Harness.Parse(Harness.Serialize(VendorSdk.SelfTest()));
+            Assert.Equal(true, report["initialised"]);
+            Assert.Equal("6.1.9.48", report["version"]);
+        }
+    }
 }
