@@ -9,11 +9,12 @@ faces, fingerprints, door states and an access-event log.
 A try presents a credential at a reader as a person would, which logs an access event and is what
 the capture requests return:
   curl -X POST localhost:PORT/_try/present -d '{"kind":"card","value":"777001","reader":1}'
-  (kind card, face or finger; value is the card number, or the employee number for face/finger)
+  (kind card, face or finger; value is the card number, or the employee number for face/finger;
+   a face may carry "image", a base64 JPEG that a face capture then returns)
 
   python3 stubs/hikvision_terminal.py --port 8081 --sdk-port 8000 --user admin --password PASS
 """
-import argparse, base64, hashlib, http.server, json, os, re, secrets, socketserver, threading, time
+import argparse, base64, email.parser, email.policy, hashlib, http.server, json, os, re, secrets, socketserver, threading, time
 from datetime import datetime, timedelta, timezone
 
 LOCK = threading.RLock()
@@ -139,7 +140,54 @@ def isapi(method, url, body, args):
             page = rows[pos:pos + count]
             return 200, {"AcsEvent": {"searchID": cond.get("searchID", ""), "totalMatches": len(rows), "numOfMatches": len(page),
                                       "responseStatusStrg": "MORE" if pos + count < len(rows) else ("OK" if rows else "NO MATCH"), "InfoList": page}}
+        if path == "/ISAPI/AccessControl/capabilities":
+            return 200, ("<AcsCap><isSupportCaptureCardInfo>true</isSupportCaptureCardInfo><isSupportCaptureFace>true</isSupportCaptureFace>"
+                         "<isSupportCaptureFingerPrint>true</isSupportCaptureFingerPrint></AcsCap>")
+        if path == "/ISAPI/AccessControl/CaptureCardInfo":
+            card = take("card")
+            return (200, {"CardInfo": {"cardNo": str(card["value"])}}) if card else status(6, "Invalid Content", "captureTimeout", 400)
+        if path == "/ISAPI/AccessControl/CaptureFingerPrint":
+            finger = take("finger")
+            if not finger:
+                return 400, "<ResponseStatus><statusCode>6</statusCode><statusString>Invalid Content</statusString><subStatusCode>captureTimeout</subStatusCode></ResponseStatus>"
+            data = base64.b64encode(hashlib.sha256(str(finger.get("value")).encode()).digest()).decode()
+            number = re.search(rb"<fingerNo>(\d+)</fingerNo>", body or b"")
+            return 200, "<CaptureFingerPrint><fingerData>%s</fingerData><fingerNo>%s</fingerNo></CaptureFingerPrint>" % (data, number.group(1).decode() if number else "1")
+        if path == "/ISAPI/AccessControl/FingerPrintUpload":
+            cond = data.get("FingerPrintCond", {})
+            held = (cond.get("employeeNo"), int(cond.get("fingerPrintID", 0))) in STATE["fingers"]
+            return 200, {"FingerPrintInfo": {"searchID": cond.get("searchID", ""), "status": "OK" if held else "NoFP"}}
+        if path == "/ISAPI/AccessControl/FingerPrintDownload":
+            cfg = data.get("FingerPrintCfg", {})
+            if cfg.get("employeeNo") not in STATE["persons"] or not 1 <= int(cfg.get("fingerPrintID", 0)) <= 10:
+                return status(6, "Invalid Content", "badParameters", 400)
+            STATE["fingers"][(cfg["employeeNo"], int(cfg["fingerPrintID"]))] = cfg.get("fingerData", "")
+            return status(1, "OK")
+        if path == "/ISAPI/AccessControl/CaptureFaceData":
+            face = take("face")
+            if not face:
+                return 400, "<ResponseStatus><statusCode>6</statusCode><statusString>Invalid Content</statusString><subStatusCode>captureTimeout</subStatusCode></ResponseStatus>"
+            return 200, "<CaptureFaceData><faceData>%s</faceData></CaptureFaceData>" % face.get("image", base64.b64encode(str(face.get("value")).encode()).decode())
+        if path == "/ISAPI/Intelligent/FDLib/FDSearch":
+            found = 1 if data.get("FPID") in STATE["faces"] else 0
+            return 200, {"statusCode": 1, "statusString": "OK", "totalMatches": found, "numOfMatches": found}
         return status(4, "Invalid Operation", "notSupport", 404)
+
+
+def face_record(body, kind):
+    """Stores the JPEG of a multipart FaceDataRecord request for the person it names."""
+    parts = email.parser.BytesParser(policy=email.policy.HTTP).parsebytes(b"Content-Type: " + kind.encode() + b"\r\n\r\n" + body)
+    record, image = {}, b""
+    for part in parts.iter_parts():
+        if part.get_param("name", header="content-disposition") == "FaceDataRecord":
+            record = json.loads(part.get_payload(decode=True))
+        elif part.get_param("name", header="content-disposition") == "img":
+            image = part.get_payload(decode=True)
+    with LOCK:
+        if record.get("FPID") not in STATE["persons"] or not image.startswith(b"\xff\xd8"):
+            return status(6, "Invalid Content", "badParameters", 400)
+        STATE["faces"][record["FPID"]] = image
+        return status(1, "OK")
 
 
 def reply_bytes(result):
@@ -195,6 +243,8 @@ class Isapi(http.server.BaseHTTPRequestHandler):
 
 
 def handle(method, url, body, args, kind=""):
+    if url.split("?")[0] == "/ISAPI/Intelligent/FDLib/FaceDataRecord" and kind.startswith("multipart/"):
+        return face_record(body, kind)
     return isapi(method, url, body, args)
 
 
