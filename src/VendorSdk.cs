@@ -162,7 +162,7 @@ static class VendorSdk
 
     /// <summary>
     /// HCNetSDK: only the functions called here are declared. One login is kept per device address
-    /// and account; Cleanup logs them out and releases the library once.
+    /// and account; Cleanup logs them out and releases the library, which a later call initialises again.
     /// </summary>
     static class Sdk
     {
@@ -177,8 +177,8 @@ static class VendorSdk
         [DllImport("HCNetSDK")] static extern bool NET_DVR_STDXMLConfig(int user, ref XmlInput input, ref XmlOutput output);
         static readonly object sync = new object();
         static readonly Dictionary<string, int> logins = new Dictionary<string, int>();
-        static bool initialised, cleaned;
-        static void Init() { if (cleaned) throw new Exception("HCNetSDK has been released."); if (!initialised && !NET_DVR_Init()) throw new Exception("HCNetSDK did not initialise (error " + NET_DVR_GetLastError() + ")."); initialised = true; }
+        static bool initialised;
+        static void Init() { if (!initialised && !NET_DVR_Init()) throw new Exception("HCNetSDK did not initialise (error " + NET_DVR_GetLastError() + ")."); initialised = true; }
         static string Error(Device d, uint code)
         {
             switch (code)
@@ -235,9 +235,9 @@ static class VendorSdk
         {
             lock (sync)
             {
-                if (!initialised || cleaned) return;
+                if (!initialised) return;
                 foreach (int user in logins.Values) NET_DVR_Logout(user);
-                logins.Clear(); NET_DVR_Cleanup(); cleaned = true;
+                logins.Clear(); NET_DVR_Cleanup(); initialised = false;
             }
         }
     }
