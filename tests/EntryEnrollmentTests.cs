@@ -6,6 +6,7 @@ using Xunit;
 
 public class EntryEnrollmentTests
 {
+    internal static string JpegFile() { var file = System.IO.Path.Combine(StandIns.Temp, "face.jpg"); System.IO.Directory.CreateDirectory(StandIns.Temp); System.IO.File.WriteAllBytes(file, Convert.FromBase64String(Jpeg())); return file; }
     static string Jpeg()
     {
         using (var bitmap = new System.Drawing.Bitmap(120, 120)) using (var g = System.Drawing.Graphics.FromImage(bitmap)) using (var stream = new MemoryStream())
