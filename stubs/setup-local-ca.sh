@@ -13,6 +13,6 @@ if [ ! -f ca.crt ]; then
 fi
 if ! cmp -s ca.crt /usr/local/share/ca-certificates/gym-test-ca.crt; then
   cp ca.crt /usr/local/share/ca-certificates/gym-test-ca.crt
-  update-ca-certificates >/dev/null 2>&1
+  update-ca-certificates --fresh >/dev/null 2>&1
 fi
 grep -q "license.vendor.example" /etc/hosts || echo "127.0.0.1 $hosts" >> /etc/hosts
