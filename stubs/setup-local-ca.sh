@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"; mkdir -p out; cd out
 hosts="license.vendor.example updates.example"
 if [ ! -f ca.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Gym test local CA" -keyout ca.key -out ca.crt 2>/dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Gym test local CA $(openssl rand -hex 4)" -keyout ca.key -out ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=license.vendor.example" -keyout server.key -out server.csr 2>/dev/null
   san="subjectAltName=DNS:localhost,IP:127.0.0.1$(for h in $hosts; do printf ',DNS:%s' "$h"; done)"
   openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 825 -sha256 -extfile <(echo "$san") -out server.crt 2>/dev/null
