@@ -5,9 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Xml.Linq;
 static class TerminalEnrollment
@@ -59,19 +57,7 @@ static class TerminalEnrollment
     {
         string boundary = "gym" + Guid.NewGuid().ToString("N"), record = GymServer.Json().Serialize(new { faceLibType = "blackFD", FDID = "1", FPID = member.id });
         byte[] head = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"FaceDataRecord\"\r\nContent-Type: application/json\r\n\r\n" + record + "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"img\"; filename=\"face.jpg\"\r\nContent-Type: image/jpeg\r\n\r\n"), tail = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
-        var request = (HttpWebRequest)WebRequest.Create(web.transport + "://" + web.host + ":" + web.port + "/ISAPI/Intelligent/FDLib/FaceDataRecord?format=json");
-        request.Method = "POST"; request.Credentials = new NetworkCredential(web.username, web.secret); request.Proxy = null; request.AllowAutoRedirect = false; request.Timeout = request.ReadWriteTimeout = 15000;
-        request.ServicePoint.Expect100Continue = false; request.ContentType = "multipart/form-data; boundary=" + boundary; request.ContentLength = head.Length + jpeg.Length + tail.Length;
-        try
-        {
-            using (var stream = request.GetRequestStream()) { stream.Write(head, 0, head.Length); stream.Write(jpeg, 0, jpeg.Length); stream.Write(tail, 0, tail.Length); }
-            using (request.GetResponse()) { }
-        }
-        catch (WebException e)
-        {
-            var response = e.Response as HttpWebResponse;
-            if (response == null) throw new Exception("No connection to the terminal's web port " + web.host + ":" + web.port + ".");
-            using (response) throw new Exception(response.StatusCode == HttpStatusCode.Unauthorized ? "The terminal refused the account. Check the username and password." : "The terminal refused the face photo (" + (int)response.StatusCode + "). Use a clear, front-facing photo.");
-        }
+        var body = head.Concat(jpeg).Concat(tail).ToArray();
+        VendorSdk.Isapi(web, "POST", "/ISAPI/Intelligent/FDLib/FaceDataRecord?format=json", body, "multipart/form-data; boundary=" + boundary);
     }
 }

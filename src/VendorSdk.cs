@@ -129,12 +129,19 @@ static class VendorSdk
     internal static string Isapi(Device d, string method, string url, string body)
     {
         if (d.adapter == "hik-sdk") return Sdk.Send(d, method, url, body);
+        return Isapi(d, method, url, body == null ? null : Encoding.UTF8.GetBytes(body), body != null && body.StartsWith("<") ? "application/xml" : "application/json");
+    }
+    /// <summary>
+    /// The HTTP(S) form, for any body: JSON, XML or a multipart upload.
+    /// </summary>
+    internal static string Isapi(Device d, string method, string url, byte[] body, string contentType)
+    {
         var request = (HttpWebRequest)WebRequest.Create((d.transport == "https" ? "https" : "http") + "://" + d.host + ":" + d.port + url);
         request.Method = method; request.Credentials = new NetworkCredential(d.username, d.secret); request.Proxy = null; request.AllowAutoRedirect = false;
-        request.Timeout = 10000; request.ReadWriteTimeout = 10000;
+        request.Timeout = 15000; request.ReadWriteTimeout = 15000; request.ServicePoint.Expect100Continue = false;
         try
         {
-            if (body != null) { byte[] bytes = Encoding.UTF8.GetBytes(body); request.ContentType = body.StartsWith("<") ? "application/xml" : "application/json"; request.ContentLength = bytes.Length; using (var s = request.GetRequestStream()) s.Write(bytes, 0, bytes.Length); }
+            if (body != null) { request.ContentType = contentType; request.ContentLength = body.Length; using (var s = request.GetRequestStream()) s.Write(body, 0, body.Length); }
             using (var response = (HttpWebResponse)request.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();
         }
         catch (WebException e)

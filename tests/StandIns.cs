@@ -50,6 +50,7 @@ static class StandIns
     internal static Process Start(string file, string args, int port, string host = "127.0.0.1")
     {
         Directory.CreateDirectory(Temp);
+        try { using (new TcpClient(host, port)) throw new InvalidOperationException("Port " + port + " is taken; stop what listens there before the tests."); } catch (SocketException) { }
         // tests/run ends every process listed in the pids file when the run ends.
         var log = Path.Combine(Temp, Path.GetFileName(file) + "-" + port + ".log");
         var p = Process.Start(new ProcessStartInfo("bash", "-c \"exec " + file + " " + args + " > " + log + " 2>&1\"") { UseShellExecute = false, WorkingDirectory = Root });
