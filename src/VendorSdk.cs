@@ -161,7 +161,12 @@ static class VendorSdk
     static string Refusal(string reply, int status)
     {
         string text = "";
-        try { text = reply.TrimStart().StartsWith("<") ? string.Join(" / ", XDocument.Parse(reply).Root.Elements().Where(e => e.Name.LocalName == "statusString" || e.Name.LocalName == "subStatusCode").Select(e => e.Value)) : Text(GymServer.Json().Deserialize<Dictionary<string, object>>(reply), "statusString") + " / " + Text(GymServer.Json().Deserialize<Dictionary<string, object>>(reply), "subStatusCode"); } catch { }
+        try
+        {
+            if (reply.TrimStart().StartsWith("<")) text = string.Join(" / ", XDocument.Parse(reply).Root.Elements().Where(e => e.Name.LocalName == "statusString" || e.Name.LocalName == "subStatusCode").Select(e => e.Value));
+            else { var json = GymServer.Json().Deserialize<Dictionary<string, object>>(reply); text = Text(json, "statusString") + " / " + Text(json, "subStatusCode"); }
+        }
+        catch { }
         return "The device refused the request (" + status + (text.Trim(' ', '/') == "" ? "" : ": " + text) + ").";
     }
     internal static object SelfTest() { return Sdk.SelfTest(); }
