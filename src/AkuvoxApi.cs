@@ -3,7 +3,8 @@
  * the REST form (/api/TARGET/ACTION); the x915-api and legacy-access profiles use the older form,
  * one POST to /api naming target and action. Both answer {retcode, message, data}. HTTPS requests
  * carry the saved certificate pin (AkuvoxHttps.Configure). A member is a user whose UserID is the
- * member id; its Schedule pairs the always-open schedule with each relay it may open.
+ * member id; while its membership is current, its Schedule pairs the always-open schedule with each
+ * relay it may open.
  */
 using System;
 using System.Collections.Generic;
@@ -45,7 +46,10 @@ static class AkuvoxApi
     /// "decimal-hex" writes a decimal card number as the hexadecimal code the reader reports.
     /// </summary>
     static string Card(Device d, string card) { return card == "" || d.akuCardFormat != "decimal-hex" ? card : ulong.Parse(card, CultureInfo.InvariantCulture).ToString("X", CultureInfo.InvariantCulture); }
-    static string Schedule(Device d, Member m) { return m.suspended ? "" : string.Join(",", VendorSdk.Rights(d).Select(r => AlwaysSchedule + "-" + r)); }
+    /// <summary>
+    /// No relay rights while suspended or outside start–end (start inclusive, end exclusive).
+    /// </summary>
+    static string Schedule(Device d, Member m) { return m.suspended || DateTime.Now < GymServer.Date(m.start) || DateTime.Now >= GymServer.Date(m.end) ? "" : string.Join(",", VendorSdk.Rights(d).Select(r => AlwaysSchedule + "-" + r)); }
     static Dictionary<string, object> User(Device d, string id)
     {
         var data = Call(d, d.akuApiProfile != "new_api", "user", "get", new { UserID = id });

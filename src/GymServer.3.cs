@@ -317,7 +317,7 @@ partial class GymServer : IDisposable {
     /// Accepts only the exact minute-precision format and throws a user-facing error otherwise;
     /// Stamp writes the same format.
     /// </summary>
-    static DateTime Date(string s){DateTime d;if(!DateTime.TryParseExact(s,"yyyy-MM-ddTHH:mm",CultureInfo.InvariantCulture,DateTimeStyles.None,out d))throw new Exception("Enter a valid local date and time.");return d;}
+    internal static DateTime Date(string s){DateTime d;if(!DateTime.TryParseExact(s,"yyyy-MM-ddTHH:mm",CultureInfo.InvariantCulture,DateTimeStyles.None,out d))throw new Exception("Enter a valid local date and time.");return d;}
     static string Stamp(DateTime d){return d.ToString("yyyy-MM-ddTHH:mm",CultureInfo.InvariantCulture);}
     /// <summary>
     /// The name must start with a letter. After that it may hold letters, combining marks, spaces,

@@ -14,6 +14,21 @@ public class AkuvoxTests
     }
     static object Settings(string id, string profile, string model, string fingerprint, int port, string doorCount) { return new { id, name = "Front door", adapter = "akuvox", akuApiProfile = profile, model, host = Host, port = port.ToString(), transport = "https", username = "admin", password = "aku-pass-5", doorCount, doorRights = "1", akuCertificateFingerprint = fingerprint, akuCardFormat = "decimal-hex", capabilities = new[] { "card", "face" }, department = "1", isReader = "true" }; }
 
+    static string Post(string path, string body)
+    {
+        using (var web = new WebClient { Credentials = new NetworkCredential("admin", "aku-pass-5") })
+        {
+            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+            try { return web.UploadString("https://" + Host + ":8443" + path, body); }
+            finally { ServicePointManager.ServerCertificateValidationCallback = null; }
+        }
+    }
+    static string Schedule(string member)
+    {
+        var reply = GymServer.Json().Deserialize<Dictionary<string, object>>(Post("/api", "{\"target\":\"user\",\"action\":\"get\",\"data\":{\"UserID\":\"" + member + "\"}}"));
+        return (string)((System.Collections.IEnumerable)((Dictionary<string, object>)reply["data"])["item"]).Cast<Dictionary<string, object>>().Single()["Schedule"];
+    }
+
     [Fact]
     public void A05V2DetectedPinnedSyncedOpenedAndFacesUploaded()
     {
@@ -35,9 +50,12 @@ public class AkuvoxTests
                 Assert.Equal("X915 legacy supports up to three native relays.", Assert.Throws<Exception>(() => h.Core("/api/device/save", Settings(id, "x915-api", "X915", fingerprint, 8443, "4"))).Message);
                 h.Core("/api/member/save", new { id = "1001", name = "Rana Aziz", methods = new[] { "card", "face" }, card = "777001", start = "2026-01-01T08:00", end = "2027-01-01T08:00", plan = "30", deviceIds = new[] { id } });
                 Assert.Equal("verified", h.Core("/api/member/sync", new { id = "1001", deviceId = id })["status"]);
+                h.Core("/api/member/save", new { id = "1008", name = "Omar Haddad", methods = new[] { "card" }, card = "777008", start = "2025-01-01T08:00", end = "2025-06-01T08:00", plan = "30", deviceIds = new[] { id } });
+                Assert.Equal("verified", h.Core("/api/member/sync", new { id = "1008", deviceId = id })["status"]);
+                Assert.Equal("", Schedule("1008")); Assert.Equal("1001-1", Schedule("1001"));
                 h.Core("/api/door/open", new { deviceId = id, doorId = "1", seconds = "5", confirm = "true" });
                 Assert.Equal("Open", ((Dictionary<string, object>)h.Core("/api/door/state", new { deviceId = id, doorId = "1" })["data"])["relay"]);
-                using (var web = new WebClient()) { ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true; web.UploadString("https://" + Host + ":8443/_try/card", "{\"code\":\"BDB29\"}"); ServicePointManager.ServerCertificateValidationCallback = null; }
+                Post("/_try/card", "{\"code\":\"BDB29\"}");
                 Assert.Equal("777001", h.Core("/api/enrollment/collect", new { deviceId = id, webPort = "8443", method = "card" })["card"]);
                 var photo = Convert.ToBase64String(System.IO.File.ReadAllBytes(EntryEnrollmentTests.JpegFile()));
                 Assert.Equal(true, h.Core("/api/face-photo/upload", new { id = "1001", deviceId = id, photo })["enrolled"]);
