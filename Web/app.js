@@ -6,6 +6,7 @@
   var main = document.getElementById('main'), message = document.getElementById('message');
 
   // Each route's body fields. name = text, name[] = comma-separated list, name? = JSON boolean,
+  // name?WORD = checkbox sending WORD when ticked, name?WORD/OTHER also sending OTHER when not,
   // name@ = file sent as base64, name@url = file sent as a data URL.
   var ROUTES = {
     'Members': {
@@ -14,7 +15,7 @@
       '/api/member/sync': 'id deviceId', '/api/face-photo/upload': 'id deviceId webPort photo@'
     },
     'Plans and visits': {
-      '/api/plan/create': 'name unit duration', '/api/plan/save': 'id name unit duration price currency enabled',
+      '/api/plan/create': 'name unit duration', '/api/plan/save': 'id name unit duration price currency enabled?true/false',
       '/api/plan/delete': 'id', '/api/defaults': 'plan', '/api/points/adjust': 'memberId delta reason',
       '/api/points/test-entry': 'memberId eventId kind'
     },
@@ -23,36 +24,36 @@
       '/api/connection/test-draft': 'id name adapter model host port transport username password doorCount doorNames[] doorRights akuApiProfile akuCardFormat akuCertificateFingerprint',
       '/api/connection/certificate': 'host transport port', '/api/connection/test': 'deviceId',
       '/api/device/icons': 'deviceId icons[]', '/api/device/connection-status': '',
-      '/api/device/entry-monitor': 'deviceId enabled readers', '/api/zk/probe': 'host port confirm'
+      '/api/device/entry-monitor': 'deviceId enabled?true/false readers', '/api/zk/probe': 'host port confirm?true'
     },
     'Sync and import': {
       '/api/sync/send': 'deviceId memberId', '/api/sync/verify': 'deviceId memberId', '/api/sync/read': 'deviceId',
-      '/api/sync/import': 'token ids[] confirm'
+      '/api/sync/import': 'token ids[] confirm?true'
     },
     'Doors, archive and enrollment': {
-      '/api/doors/list': 'deviceId', '/api/door/open': 'deviceId doorId seconds confirm', '/api/door/state': 'deviceId doorId',
+      '/api/doors/list': 'deviceId', '/api/door/open': 'deviceId doorId seconds confirm?true', '/api/door/state': 'deviceId doorId',
       '/api/archive': 'deviceId sn from to page', '/api/enrollment/capabilities': 'deviceId webPort',
       '/api/enrollment/collect': 'deviceId webPort method memberId finger'
     },
     'Club, staff and maintenance': {
-      '/api/gym/save': 'name address phone logo@url', '/api/user/save': 'name password role enabled permissions[]',
+      '/api/gym/save': 'name address phone logo@url', '/api/user/save': 'name password role enabled?true/false permissions[]',
       '/api/maintenance/backup': '', '/api/maintenance/reset': 'confirmation'
     },
     'Recovery email': {
-      '/api/recovery/profile': '', '/api/recovery/settings': 'save enabled host port from username password clearPassword',
+      '/api/recovery/profile': '', '/api/recovery/settings': 'save?yes enabled?true/false host port from username password clearPassword?true',
       '/api/recovery/send': 'purpose email', '/api/recovery/enroll': 'challengeId email code'
     },
     'Updates': {
-      '/api/update/status': '', '/api/update/preferences': 'save automatic', '/api/update/check': '',
-      '/api/update/download': '', '/api/update/install': 'confirmed'
+      '/api/update/status': '', '/api/update/preferences': 'save?yes automatic?true/false', '/api/update/check': '',
+      '/api/update/download': '', '/api/update/install': 'confirmed?yes'
     },
     'Mobile portal': {
-      '/api/mobile/config': '', '/api/mobile/settings': 'enabled publicOrigin notifications',
+      '/api/mobile/config': '', '/api/mobile/settings': 'enabled?true/false publicOrigin notifications?true',
       '/api/mobile/link': 'memberId language', '/api/mobile/revoke': 'memberId language', '/api/mobile/test-member': 'language'
     },
     'Online': {
-      '/api/online/status': '', '/api/online/save': 'enabled adminName adminPassword', '/api/online/staff': 'users[]',
-      '/api/online/management': 'enabled', '/api/online/assignment': '', '/api/online/check': '',
+      '/api/online/status': '', '/api/online/save': 'enabled?true/false adminName adminPassword', '/api/online/staff': 'users[]',
+      '/api/online/management': 'enabled?true/false', '/api/online/assignment': '', '/api/online/check': '',
       '/api/online/provision': '', '/api/online/sync': ''
     }
   };
@@ -85,8 +86,8 @@
     var fields = spec.split(' ').filter(Boolean), inputs = {};
     var f = el('form', { 'data-route': path }, [el('strong', { text: path + ' ' })]);
     fields.forEach(function (field) {
-      var name = field.replace(/(\[\]|\?|@url|@)$/, ''), input;
-      if (/\?$/.test(field)) input = el('input', { type: 'checkbox', name: name });
+      var name = field.replace(/(\[\]|\?.*|@url|@)$/, ''), input;
+      if (/\?/.test(field)) input = el('input', { type: 'checkbox', name: name });
       else if (/@/.test(field)) input = el('input', { type: 'file', name: name });
       else input = el('input', { name: name, type: /password/i.test(name) ? 'password' : 'text' });
       inputs[field] = input;
@@ -99,7 +100,10 @@
       Promise.all(fields.map(function (field) {
         var input = inputs[field], name = input.name;
         if (/\[\]$/.test(field)) body[name] = input.value.split(',').map(function (s) { return s.trim(); }).filter(Boolean);
-        else if (/\?$/.test(field)) body[name] = input.checked;
+        else if (/\?/.test(field)) {
+          var words = field.split('?')[1].split('/');
+          if (!words[0]) body[name] = input.checked; else if (input.checked || words[1]) body[name] = words[input.checked ? 0 : 1];
+        }
         else if (/@/.test(field)) {
           if (!input.files[0]) return null;
           return new Promise(function (done) {
