@@ -48,7 +48,7 @@ public class AkuvoxTests
                 var device = h.Db.devices.Single();
                 Assert.Equal("legacy-access", device.akuApiProfile); Assert.Equal("A05V2", device.model);
                 Assert.Equal("X915 legacy supports up to three native relays.", Assert.Throws<Exception>(() => h.Core("/api/device/save", Settings(id, "x915-api", "X915", fingerprint, 8443, "4"))).Message);
-                h.Core("/api/member/save", new { id = "1001", name = "Rana Aziz", methods = new[] { "card", "face" }, card = "777001", start = "2026-01-01T08:00", end = "2027-01-01T08:00", plan = "30", deviceIds = new[] { id } });
+                h.Core("/api/member/save", new { id = "1001", name = "Rana Aziz", methods = new[] { "card", "face" }, card = "777001", start = "2026-01-01T08:00", end = "2036-01-01T08:00", plan = "30", deviceIds = new[] { id } });
                 Assert.Equal("verified", h.Core("/api/member/sync", new { id = "1001", deviceId = id })["status"]);
                 h.Core("/api/member/save", new { id = "1008", name = "Omar Haddad", methods = new[] { "card" }, card = "777008", start = "2025-01-01T08:00", end = "2025-06-01T08:00", plan = "30", deviceIds = new[] { id } });
                 Assert.Equal("verified", h.Core("/api/member/sync", new { id = "1008", deviceId = id })["status"]);
