@@ -86,7 +86,7 @@ sealed class GymEmailRecovery
             var remoteId = RequestDesktopCode(email, purpose);
             challenges[token] = new Challenge {
                 email = email, purpose = purpose, binding = binding,
-                remoteId = remoteId, expires = DateTime.UtcNow.AddMinutes(10)
+                remoteId = remoteId, expires = now.AddMinutes(10)
             };
             return token;
         }

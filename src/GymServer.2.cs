@@ -655,7 +655,7 @@ partial class GymServer : IDisposable
             origin = db.online != null && db.online.enabled && OnlineLicensed() ? db.online.url : MobileOrigin(),
             online = db.online != null && db.online.enabled && OnlineLicensed(), port = Port + 1,
             running = mobileListener != null, error = mobileFailure,
-            https = MobileOrigin().StartsWith("https://"),
+            https = (db.online != null && db.online.enabled && OnlineLicensed() ? db.online.url : MobileOrigin()).StartsWith("https://"),
             notice = "Local accounts work without internet. Background push and full mobile installation need a valid HTTPS origin and a configured push service. Notifications are configured in the online panel."
         };
     }

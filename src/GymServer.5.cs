@@ -163,7 +163,7 @@ partial class GymServer
             // lacks "detail", the lookup throws and the catch reports no valid result.
             if (!proc.WaitForExit(15000)) { proc.Kill(); detail = "SDK handshake timed out. No write or door command sent."; }
             else try { var r = Json().Deserialize<Dictionary<string,object>>(output.Result.Trim()); connected = r.ContainsKey("connected") && Convert.ToBoolean(r["connected"]); detail = Convert.ToString(r["detail"]); }
-            catch { detail = "SDK helper returned no valid result."; }
+            catch { connected = false; detail = "SDK helper returned no valid result."; }
         } else detail = "SDK test helper is missing.";
         // Only a read-only test entry is logged; nothing is written to the device.
         Log(u.name, "Read-only ZKTeco connection test", S(b,"host") + ":" + port, "ICMP=" + ping + "; TCP=" + tcp + "; SDK connected=" + connected);

@@ -327,37 +327,43 @@ partial class GymServer : IDisposable {
     /// <summary>
     /// Every 15 seconds until stop is set, snapshots the counting Hik ISAPI devices and polls each
     /// one. Because the loop awaits network calls, it looks each device up again by id afterwards
-    /// and skips devices deleted meanwhile. Any exception, including an invalid entrySince, ends
-    /// that pass and waits for the next one.
+    /// and skips devices deleted meanwhile. It reads and changes the store only under gate, as
+    /// requests do, never across a network call. Any exception, including an invalid entrySince,
+    /// ends that pass and waits for the next one.
     /// </summary>
     void StartEntryMonitoring() {
         Task.Run(async delegate {
             while (!stop) {
                 try {
-                    var targets = db.devices.Where(d => d.countEntries && d.adapter == "hik-isapi" && AccessEventMonitor.Supports(d.model)).Select(d => new { d.id, d.host, d.port, d.username, d.secret, d.model, d.entryReaders, since = DateTimeOffset.Parse(d.entrySince), cursor = ParseDeviceEventTime(d.entryCursor), serialCursorKnown = d.entrySerialCursor != null }).ToArray();
+                    Device[] devices; lock (gate) devices = db.devices.ToArray();
+                    var targets = devices.Where(d => d.countEntries && d.adapter == "hik-isapi" && AccessEventMonitor.Supports(d.model)).Select(d => new { d.id, d.host, d.port, d.username, d.secret, d.model, d.entryReaders, since = DateTimeOffset.Parse(d.entrySince), cursor = ParseDeviceEventTime(d.entryCursor), serialCursorKnown = d.entrySerialCursor != null }).ToArray();
                     bool changed = false;
                     // Devices that have a time cursor but no serial cursor list get one built
                     // first, so the poll below can use it.
                     foreach (var target in targets.Where(t => !t.serialCursorKnown && t.cursor > DateTimeOffset.MinValue)) {
                         var cursors = await AccessEventMonitor.FindCursors(target.host, target.port, target.username, target.secret, target.cursor, 0, CancellationToken.None);
                         if (cursors.Length > 0) Array.Sort(cursors, StringComparer.Ordinal);
-                        var device = db.devices.Find(d => d.id == target.id);
-                        if (device != null) { device.entrySerialCursor = cursors; changed = true; }
+                        lock (gate) {
+                            var device = db.devices.Find(d => d.id == target.id);
+                            if (device != null) { device.entrySerialCursor = cursors; changed = true; }
+                        }
                     }
                     foreach (var target in targets) {
                         var result = await AccessEventMonitor.Poll(target.host, target.port, target.username, target.secret, target.cursor, target.serialCursorKnown, null, DateTimeOffset.Now, CancellationToken.None);
                         if (result.serialCursor.Length > 0) Array.Sort(result.serialCursor, StringComparer.Ordinal);
-                        var device = db.devices.Find(d => d.id == target.id);
-                        if (device == null) continue;
-                        // A device whose serial cursor was unknown always triggers a save, so its
-                        // new serial cursor is stored.
-                        if (!target.serialCursorKnown) changed = true;
-                        foreach (var entry in result.events) if (RecordEntry(device, entry)) changed = true;
-                        device.entrySerialCursor = result.serialCursor;
-                        if (result.cursor > target.cursor) { device.entryCursor = AccessEventMonitor.Format(result.cursor); changed = true; }
-                        // changed is not reset between devices, so after one change every later
-                        // device in the same pass also saves.
-                        if (changed) Save();
+                        lock (gate) {
+                            var device = db.devices.Find(d => d.id == target.id);
+                            if (device == null) continue;
+                            // A device whose serial cursor was unknown always triggers a save, so its
+                            // new serial cursor is stored.
+                            if (!target.serialCursorKnown) changed = true;
+                            foreach (var entry in result.events) if (RecordEntry(device, entry)) changed = true;
+                            device.entrySerialCursor = result.serialCursor;
+                            if (result.cursor > target.cursor) { device.entryCursor = AccessEventMonitor.Format(result.cursor); changed = true; }
+                            // changed is not reset between devices, so after one change every later
+                            // device in the same pass also saves.
+                            if (changed) Save();
+                        }
                     }
                 } catch (Exception ex) { Console.WriteLine("Entry event monitoring failed: " + ex.Message); }
                 await Task.Delay(TimeSpan.FromSeconds(15));

@@ -251,7 +251,7 @@ void Accept(){while(!stop){try{TcpClient c=listener.AcceptTcpClient();Task.Run((
         } catch(Exception e){ failed++; results.Add(new {deviceId=did,status="failed-or-unknown",message=e.Message}); } }
         // The summary text is ranked: any failure wins first, then every device verified, then
         // connections merely accepted.
-        member.sync = demo ? "Demo only" : (failed>0?"Partial or unknown · review per-device history":(verified==MemberDevices(member).Length?"Device data matched · access untested":"Connections accepted · devices unverified"));
+        member.sync = demo ? "Demo only" : (failed>0?"Partial or unknown · review per-device history":(verified>0&&verified==MemberDevices(member).Length?"Device data matched · access untested":"Connections accepted · devices unverified"));
         Log(u.name,"Sync assigned devices",member.id,accepted+" accepted; "+failed+" failed or unknown");Save();
         return new { message=demo ? "Demo only. No device contacted." : (accepted+" connections accepted; "+verified+" data matches; "+failed+" failed or unknown. Physical access remains untested."), results=results };
     }

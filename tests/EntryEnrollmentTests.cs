@@ -38,9 +38,17 @@ public class EntryEnrollmentTests
             for (int i = 0; i < 250 && h.Db.visits.Count < 2; i++) Thread.Sleep(100);
             Assert.Equal(new[] { "1001", "1002" }, h.Db.visits.Select(v => v.memberId).OrderBy(x => x).ToArray());
             Assert.Equal(9, h.Db.members[0].pointsRemaining);
-            Thread.Sleep(16000);
-            Assert.Equal(2, h.Db.visits.Count);
-            Assert.Equal(9, h.Db.members[0].pointsRemaining);
+            // While a request holds the store, the monitor records nothing; then it records the
+            // new entry once, and the earlier two are not counted again.
+            lock (h.Field<object>("gate"))
+            {
+                HikvisionTests.Present(ports[0], "card", "555001", 1);
+                Thread.Sleep(20000);
+                Assert.Equal(2, h.Db.visits.Count);
+            }
+            for (int i = 0; i < 100 && h.Db.visits.Count < 3; i++) Thread.Sleep(100);
+            Assert.Equal(3, h.Db.visits.Count);
+            Assert.Equal(8, h.Db.members[0].pointsRemaining);
         }
     }
 

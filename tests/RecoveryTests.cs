@@ -47,5 +47,11 @@ public class RecoveryTests
             h.Post("/api/login", new { name = "admin", password = "new password 2" });
             Assert.Equal(200, h.Http("POST", "/api/state").Item1);
         }
+        // A relay-issued code lasts ten minutes by the clock that Send and Consume are given.
+        var recovery = new GymEmailRecovery(() => new GymRecoveryMailSettings());
+        var clock = DateTime.UtcNow.AddHours(3);
+        var sentAt = DateTime.UtcNow;
+        var id = recovery.Send("desk@club.example", "reset", "admin", true, clock);
+        Assert.Equal("desk@club.example", recovery.Consume(id, "desk@club.example", "reset", "admin", StandIns.Code(StandIns.RelayMail, sentAt), clock.AddMinutes(1)));
     }
 }
