@@ -2,9 +2,7 @@
  * Defines the objects that make up the club's saved data. Store is the root and holds members,
  * plans, devices, staff accounts, receipts, visits, audit history and the mail, online and mobile
  * settings. Session and import-preview types are used while the server runs. Field initialisers
- * give every new object its defaults. Program.Main reads command-line flags to choose the port and
- * data folder, then starts a console-hosted server that blocks forever or the desktop window. A
- * self-test flag instead writes a JSON report from VendorSdk and exits.
+ * give every new object its defaults.
  */
 using System;
 using System.Collections.Generic;
@@ -24,11 +22,6 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using Task = System.Threading.Tasks.Task;
-using IOPath = System.IO.Path;
-using TXT = System.Windows.Forms.TextBox;
-using LBL = System.Windows.Forms.Label;
-using PIC = System.Windows.Forms.PictureBox;
-using CMB = System.Windows.Forms.ComboBox;
 
 class MobileOptions
 {
@@ -202,52 +195,4 @@ class EntryEvent
 {
     public int major, minor, reader;
     public string serial = "", time = "", employeeNumber = "";
-}
-class Program
-{
-    [STAThread]
-    static void Main(string[] args)
-    {
-        try
-        {
-            // Points relative paths at the executable's folder, wherever the program was launched
-            // from.
-            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-            int sdkSelfTestIndex = Array.IndexOf(args, "--sdk-self-test");
-            if (sdkSelfTestIndex >= 0)
-            {
-                // The output path must follow the flag. If it is missing, the exception is caught
-                // below and shown.
-                File.WriteAllText(args[sdkSelfTestIndex + 1], GymServer.Json().Serialize(VendorSdk.SelfTest()));
-                VendorSdk.Cleanup();
-                return;
-            }
-            bool demo = args.Contains("--demo"), console = args.Contains("--console");
-            int port = 8806;
-            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            // Demo mode uses its own folder, so demo data stays apart from real data, and --data
-            // overrides either folder.
-            string data = IOPath.Combine(local, "BRARANIX GYM", demo ? "demo" : "data");
-            // The loop stops one short, so a flag in last position without a value is ignored. A
-            // repeated flag takes its last value, and a non-numeric port throws into the catch.
-            for (int i = 0; i < args.Length - 1; i++) { if (args[i] == "--port") port = int.Parse(args[i + 1]); if (args[i] == "--data") data = args[i + 1]; }
-            string web = IOPath.Combine(AppDomain.CurrentDomain.BaseDirectory, "Web");
-            if (console)
-                using (new GymServer(web, data, port, demo))
-                {
-                    Console.WriteLine("BRARANIX GYM listening on port " + port);
-                    // Blocks for the lifetime of the process while the server runs, so ending the
-                    // process is the way to stop it.
-                    Thread.Sleep(Timeout.Infinite);
-                }
-            else
-                GymDesktop.Run(web, data, port, demo);
-        }
-        catch (Exception error)
-        {
-            // Any startup failure, including bad arguments, is reported in a message box, even in
-            // console mode.
-            MessageBox.Show(error.Message, "BRARANIX GYM");
-        }
-    }
 }
