@@ -242,13 +242,13 @@ void Accept(){while(!stop){try{TcpClient c=listener.AcceptTcpClient();Task.Run((
     /// </summary>
     object SyncAssignedDevices(Member member, Session u) {
         var results=new List<object>(); int accepted=0,failed=0,verified=0;
-        foreach(string did in MemberDevices(member)) { try {
-            var r=Operation("/api/member/sync",new Dictionary<string,object>{{"id",member.id},{"deviceId",did}},u) as SyncOutcome;
+        foreach(string deviceId in MemberDevices(member)) { try {
+            var r=Operation("/api/member/sync",new Dictionary<string,object>{{"id",member.id},{"deviceId",deviceId}},u) as SyncOutcome;
             // In demo mode nothing counts as accepted. A null outcome counts as accepted but
             // unverified.
             if(!demo)accepted++; if(r!=null && r.status=="verified")verified++;
-            results.Add(new {deviceId=did,status=demo?"demo-only":(r!=null?r.status:"accepted-unverified")});
-        } catch(Exception e){ failed++; results.Add(new {deviceId=did,status="failed-or-unknown",message=e.Message}); } }
+            results.Add(new {deviceId=deviceId,status=demo?"demo-only":(r!=null?r.status:"accepted-unverified")});
+        } catch(Exception e){ failed++; results.Add(new {deviceId=deviceId,status="failed-or-unknown",message=e.Message}); } }
         // The summary text is ranked: any failure wins first, then every device verified, then
         // connections merely accepted.
         member.sync = demo ? "Demo only" : (failed>0?"Partial or unknown · review per-device history":(verified>0&&verified==MemberDevices(member).Length?"Device data matched · access untested":"Connections accepted · devices unverified"));

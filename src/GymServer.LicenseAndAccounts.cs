@@ -598,12 +598,12 @@ partial class GymServer : IDisposable
     string OnlineMemberAddress()
     {
         if (!string.IsNullOrEmpty(db.online.verifiedAthleteUrl)) return db.online.verifiedAthleteUrl;
-        Uri adminUrl, api;
-        if (!Uri.TryCreate(db.online.url, UriKind.Absolute, out adminUrl) || !Uri.TryCreate(db.online.loginUrl, UriKind.Absolute, out api) || adminUrl.Scheme != "https" || adminUrl.Host != "gym-service.example" || adminUrl.Port != 443 || api.Scheme != "https" || api.Host != adminUrl.Host || api.Port != 443 || api.UserInfo != "" || api.Fragment != "") return null;
+        Uri adminUrl, login;
+        if (!Uri.TryCreate(db.online.url, UriKind.Absolute, out adminUrl) || !Uri.TryCreate(db.online.loginUrl, UriKind.Absolute, out login) || adminUrl.Scheme != "https" || adminUrl.Host != "gym-service.example" || adminUrl.Port != 443 || login.Scheme != "https" || login.Host != adminUrl.Host || login.Port != 443 || login.UserInfo != "" || login.Fragment != "") return null;
         string site = "";
         // Reads `site` from the login URL's query, and the last one wins. For "?a=1&site=north-1"
         // the site is "north-1", which must then pass the 1–32 character pattern.
-        foreach (var part in api.Query.TrimStart('?').Split('&'))
+        foreach (var part in login.Query.TrimStart('?').Split('&'))
         {
             int mark = part.IndexOf('=');
             if (mark > 0 && Uri.UnescapeDataString(part.Substring(0, mark)) == "site") site = Uri.UnescapeDataString(part.Substring(mark + 1));

@@ -14,7 +14,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 
 internal partial class GymServer : IDisposable {
-    private sealed partial class bz { public Account target; public bool MatchesTarget(string x) => x.Equals(target.name, StringComparison.OrdinalIgnoreCase); }
+    private sealed class TargetAccountLookup { public Account target; public bool MatchesTarget(string x) => x.Equals(target.name, StringComparison.OrdinalIgnoreCase); }
     /// <summary>
     /// Ordinal comparison, so path selection is exact and case-sensitive.
     /// </summary>

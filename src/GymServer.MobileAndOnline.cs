@@ -108,7 +108,7 @@ internal partial class GymServer : IDisposable {
         // Every mobile operation is checked against the admin role before it runs.
         Session s=u;Require(s,new[]{"admin"});
         if(path=="/api/mobile/config")return MobileConfig();
-        if(path=="/api/mobile/settings"){string origin=S(b,"publicOrigin").Trim().TrimEnd('/');Uri u2;if(origin!=""&&(!Uri.TryCreate(origin,UriKind.Absolute,out u2)||u2.Scheme!="https"||u2.UserInfo!=""||u2.AbsolutePath!="/"||u2.Query!=""||u2.Fragment!=""))throw new Exception("Use an HTTPS origin without a path, credentials or query.");if(S(b,"notifications")=="true")throw new Exception("Background notifications need HTTPS and a configured push service; this local test keeps them off.");db.mobile.enabled=S(b,"enabled")=="true";db.mobile.publicOrigin=origin;db.mobile.notifications=false;Log(u.name,"Mobile portal settings","mobile",db.mobile.enabled?"Enabled; optional push off":"Disabled");Save();return MobileConfig();}
+        if(path=="/api/mobile/settings"){string origin=S(b,"publicOrigin").Trim().TrimEnd('/');Uri parsed;if(origin!=""&&(!Uri.TryCreate(origin,UriKind.Absolute,out parsed)||parsed.Scheme!="https"||parsed.UserInfo!=""||parsed.AbsolutePath!="/"||parsed.Query!=""||parsed.Fragment!=""))throw new Exception("Use an HTTPS origin without a path, credentials or query.");if(S(b,"notifications")=="true")throw new Exception("Background notifications need HTTPS and a configured push service; this local test keeps them off.");db.mobile.enabled=S(b,"enabled")=="true";db.mobile.publicOrigin=origin;db.mobile.notifications=false;Log(u.name,"Mobile portal settings","mobile",db.mobile.enabled?"Enabled; optional push off":"Disabled");Save();return MobileConfig();}
         // Revoke replaces and saves the token before the enabled check, so the old link is void
         // even when the call then throws. Link returns the current token unchanged.
         if(path=="/api/mobile/link"||path=="/api/mobile/revoke"){var m=FindMember(S(b,"memberId"));if(path.EndsWith("revoke")){m.mobileToken=Random(32);Log(u.name,"Replace member mobile QR",m.id,"Old link revoked");Save();}if(!db.mobile.enabled)throw new Exception("Enable the member portal first.");return new{memberId=m.id,name=m.name,url=MemberMobileLink(m,S(b,"language")),message="Private account link. Anyone holding this QR can view this member account. Replace it if lost."};}
@@ -213,10 +213,10 @@ OnlineOptions o=db.online;bool licensed=OnlineLicensed();string portal=licensed?
         // otherwise it is the service's login URL.
         string staffPortal=licensed?(o.verifiedAthleteUrl!=""?portal+"admin.html":o.loginUrl):"";
 string studioUrl=StudioAssignmentUrl();
-bool identical=studioUrl!="";
+bool assigned=studioUrl!="";
 // Lists enabled accounts that have at least one permission other than "add".
 var staffProfiles=db.accounts.Where(a=>a.enabled&&AccountPermissions(a).Any(page=>page!="add")).Select(a=>new{name=a.name,access=OnlineStaffAccess(a)});
-        return new{assignedUrl=studioUrl,assignmentChecked=o.studioLicenseDigest!="",assignmentError=o.studioError,assignmentExpires=identical?o.studioExpires:"",enabled=o.enabled&&licensed,licensed=licensed,licenseExpires=o.licenseExpires,connected=o.connected&&licensed,url=o.url,
+        return new{assignedUrl=studioUrl,assignmentChecked=o.studioLicenseDigest!="",assignmentError=o.studioError,assignmentExpires=assigned?o.studioExpires:"",enabled=o.enabled&&licensed,licensed=licensed,licenseExpires=o.licenseExpires,connected=o.connected&&licensed,url=o.url,
             loginUrl=o.loginUrl,clubPortalUrl=portal,athletePortalUrl=athletePortal,staffPortalUrl=staffPortal,tenantId=o.tenantId,lastSync=o.lastSync,lastContact=o.lastContact,error=o.lastError,adminName=o.adminName,hasAdminPassword=o.adminHash!="",allMembers=true,
             memberCount=db.members.Count,memberIds=db.members.Select(m=>m.id).ToArray(),managementEnabled=o.managementEnabled&&licensed,pushReady=o.pushReady,notifications=o.pushEnabled,staffConfigured=o.staffAccess!=null,staff=staffProfiles};}
     /// <summary>

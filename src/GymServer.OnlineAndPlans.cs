@@ -23,21 +23,21 @@ partial class GymServer : IDisposable {
         // Every action except the licence check and the disable notice needs a valid online
         // licence first.
         if(action != "license-check" && action != "disable")RequireOnlineLicense();
-        string cfg=db.online.url;
-        Uri cu;
+        string address=db.online.url;
+        Uri parsedAddress;
         // The configured URL must match one exact string. Otherwise the request fails before the
         // override or any network call.
-        if(!Uri.TryCreate(cfg,UriKind.Absolute,out cu) || cfg!="https://gym-service.example")throw new Exception("Use the assigned HTTPS address gym-service.example.");
+        if(!Uri.TryCreate(address,UriKind.Absolute,out parsedAddress) || address!="https://gym-service.example")throw new Exception("Use the assigned HTTPS address gym-service.example.");
         // When an override delegate is set, it answers in place of HTTP, after the licence and
         // address checks.
         if(OnlineRequestOverride!=null)return OnlineRequestOverride(action,body);
         // Redirects, the proxy and slow responses are refused: both timeouts are 12 seconds. The
         // agent key goes as a bearer token.
-        HttpWebRequest r=(HttpWebRequest)WebRequest.Create(cfg+"/api.php?action="+action);r.Method="POST";r.AllowAutoRedirect=false;r.Timeout=12000;r.ReadWriteTimeout=12000;r.Proxy=null;r.ContentType="application/json";r.Headers["Authorization"]="Bearer "+db.online.agentKey;
+        HttpWebRequest request=(HttpWebRequest)WebRequest.Create(address+"/api.php?action="+action);request.Method="POST";request.AllowAutoRedirect=false;request.Timeout=12000;request.ReadWriteTimeout=12000;request.Proxy=null;request.ContentType="application/json";request.Headers["Authorization"]="Bearer "+db.online.agentKey;
         // HttpWebRequest throws WebException for error statuses, so this status check only catches
         // non-200 responses that still arrive, such as an unfollowed redirect. Even a 200 reply
         // counts as failure unless its JSON has a true "ok".
-        byte[] bytes=Encoding.UTF8.GetBytes(Json().Serialize(body));r.ContentLength=bytes.Length;try{using(var s=r.GetRequestStream())s.Write(bytes,0,bytes.Length);using(var r2=(HttpWebResponse)r.GetResponse())using(var reader=new StreamReader(r2.GetResponseStream())){if(r2.StatusCode!=HttpStatusCode.OK)throw new Exception("Online service did not accept the request.");var parsed=Json().Deserialize<Dictionary<string,object>>(reader.ReadToEnd());if(parsed==null||!parsed.ContainsKey("ok")||!Convert.ToBoolean(parsed["ok"]))throw new Exception("Online service confirmation is missing.");return parsed;}}
+        byte[] bytes=Encoding.UTF8.GetBytes(Json().Serialize(body));request.ContentLength=bytes.Length;try{using(var s=request.GetRequestStream())s.Write(bytes,0,bytes.Length);using(var response=(HttpWebResponse)request.GetResponse())using(var reader=new StreamReader(response.GetResponseStream())){if(response.StatusCode!=HttpStatusCode.OK)throw new Exception("Online service did not accept the request.");var parsed=Json().Deserialize<Dictionary<string,object>>(reader.ReadToEnd());if(parsed==null||!parsed.ContainsKey("ok")||!Convert.ToBoolean(parsed["ok"]))throw new Exception("Online service confirmation is missing.");return parsed;}}
         catch(WebException webEx){HttpWebResponse webResponse=webEx.Response as HttpWebResponse;try{if(webResponse!=null&&(webResponse.StatusCode==HttpStatusCode.Forbidden||webResponse.StatusCode==HttpStatusCode.Unauthorized)){db.online.licenseAllowed=false;db.online.connected=false;db.online.licenseChecked="";if(action=="license-check"){string message="";try{using(var reader=new StreamReader(webResponse.GetResponseStream()))message=S(Json().Deserialize<Dictionary<string,object>>(reader.ReadToEnd()),"error");}catch{}switch(message){case "This GYM license has no active online address.":throw new InvalidOperationException("This GYM license has no active online address in BRARANIX License Studio.");case "This online license belongs to another installation.":throw new InvalidOperationException(message);case "Online license storage is unavailable.":throw new InvalidOperationException(message);}}throw new InvalidOperationException("The BRARANIX online service rejected this installation. Check the online license in BRARANIX License Studio.");}switch(webEx.Status){case WebExceptionStatus.NameResolutionFailure:throw new InvalidOperationException("The address gym-service.example could not be resolved. Check the internet connection or the service DNS.");case WebExceptionStatus.TrustFailure:case WebExceptionStatus.SecureChannelFailure:throw new InvalidOperationException("The secure connection to gym-service.example could not be verified.");case WebExceptionStatus.Timeout:throw new InvalidOperationException("The BRARANIX online service did not respond in time.");default:throw new InvalidOperationException("The BRARANIX online service is unavailable. Local access remains available.");}}finally{if(webResponse!=null)webResponse.Dispose();}}
     }
     /// <summary>
