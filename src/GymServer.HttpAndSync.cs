@@ -39,10 +39,10 @@ void Accept(){while(!stop){try{TcpClient c=listener.AcceptTcpClient();Task.Run((
                 // recent bytes shifted together, and the loop stops once they equal the fixed
                 // end-of-head value. If the stream ends first, the connection closes with no
                 // reply.
-                while(bytes.Count<16384){int b=s.ReadByte();if(b<0)return;bytes.Add((byte)b);last=(last<<8)|b;if(last==218762506)break;}
+                while(bytes.Count<16384){int b=s.ReadByte();if(b<0)return;bytes.Add((byte)b);last=(last<<8)|b;if(last==0x0D0A0D0A)break;}
                 // Hitting the size limit without that value also drops the connection with no
                 // reply.
-                if(last!=218762506)return;
+                if(last!=0x0D0A0D0A)return;
                 var head=Encoding.ASCII.GetString(bytes.ToArray());var lines=head.Split(new[]{"\r\n"},StringSplitOptions.None);var req=lines[0].Split(' ');
                 // Only a three-part request line is accepted. Header names compare
                 // case-insensitively, so a repeated name in any casing throws, and the outer catch
@@ -258,7 +258,7 @@ void Accept(){while(!stop){try{TcpClient c=listener.AcceptTcpClient();Task.Run((
     static bool ValidImport(ImportCandidate r){return r!=null&&Regex.IsMatch(r.id??"","^[0-9]{1,14}$")&&ValidMemberName(r.name??"")&&(r.card==""||Regex.IsMatch(r.card??"","^[0-9]{1,20}$"));}
     object SyncOperation(string path,Dictionary<string,object> b,Session u){
         // Every action here first passes the admin requirement.
-        Session operatorSession = u; Require(operatorSession,"admin");
+        Require(u,"admin");
         if(path=="/api/sync/send"){
             Device d=FindDevice(S(b,"deviceId")); Member m=FindMember(S(b,"memberId"));
             // An imported draft must be reviewed and saved before any send; this check runs before

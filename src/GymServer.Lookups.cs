@@ -69,7 +69,7 @@ internal partial class GymServer : IDisposable {
     /// <summary>
     /// The answer comes from AccountPermissions for the held account.
     /// </summary>
-    sealed class AccountPageLookup { public EntryAccountLookup entryLookup; public Account account; public bool Allows(string page) { Account actual=account; return AccountPermissions(actual).Contains(page); } }
+    sealed class AccountPageLookup { public EntryAccountLookup entryLookup; public Account account; public bool Allows(string page) { return AccountPermissions(account).Contains(page); } }
     sealed class AllowedPages { public string[] allowed; public bool Allows(string page)=>allowed.Contains(page); }
     sealed class PlanById { public string id; public bool Matches(MembershipPlan x)=>x.id==id; }
     /// <summary>

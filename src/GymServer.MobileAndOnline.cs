@@ -106,7 +106,7 @@ internal partial class GymServer : IDisposable {
         }catch{try{Reply(client.GetStream(),400,"application/json","{\"error\":\"Unable to load account. Please try again.\"}","");}catch{}}}
     object MobileOperation(string path,Dictionary<string,object> b,Session u){
         // Every mobile operation is checked against the admin role before it runs.
-        Session s=u;Require(s,new[]{"admin"});
+        Require(u,"admin");
         if(path=="/api/mobile/config")return MobileConfig();
         if(path=="/api/mobile/settings"){string origin=S(b,"publicOrigin").Trim().TrimEnd('/');Uri parsed;if(origin!=""&&(!Uri.TryCreate(origin,UriKind.Absolute,out parsed)||parsed.Scheme!="https"||parsed.UserInfo!=""||parsed.AbsolutePath!="/"||parsed.Query!=""||parsed.Fragment!=""))throw new Exception("Use an HTTPS origin without a path, credentials or query.");if(S(b,"notifications")=="true")throw new Exception("Background notifications need HTTPS and a configured push service; this local test keeps them off.");db.mobile.enabled=S(b,"enabled")=="true";db.mobile.publicOrigin=origin;db.mobile.notifications=false;Log(u.name,"Mobile portal settings","mobile",db.mobile.enabled?"Enabled; optional push off":"Disabled");Save();return MobileConfig();}
         // Revoke replaces and saves the token before the enabled check, so the old link is void

@@ -223,7 +223,7 @@ partial class GymServer : IDisposable {
         if(member.isPoints)member.end="2037-12-31T23:59";
     }
     object PointOperation(string path,Dictionary<string,object> b,Session u){
-        Session guard=u;Require(guard,"admin");
+        Require(u,"admin");
         if(path=="/api/plan/delete")return DeletePlan(S(b,"id"),u);
         if(path=="/api/plan/save"){
             string id=S(b,"id"),name=S(b,"name").Trim(),unit=S(b,"unit");decimal amount=0;
