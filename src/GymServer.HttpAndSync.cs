@@ -322,7 +322,7 @@ void Accept(){while(!stop){try{TcpClient c=listener.AcceptTcpClient();Task.Run((
     /// A missing doorNames value, or one that is not a list, gives an empty array; each entry is
     /// converted to text and trimmed.
     /// </summary>
-    static string[] Names(Dictionary<string,object> b){object value;if(!b.TryGetValue("doorNames",out value))return new string[0];var source=value as System.Collections.IEnumerable;return source==null?new string[0]:source.Cast<object>().Select(x=>Convert.ToString(x).Trim()).ToArray();}
+    static string[] DoorNames(Dictionary<string,object> b){object value;if(!b.TryGetValue("doorNames",out value))return new string[0];var source=value as System.Collections.IEnumerable;return source==null?new string[0]:source.Cast<object>().Select(x=>Convert.ToString(x).Trim()).ToArray();}
     static bool IsVendor(Device d) { return new[]{"dahua-sdk","hik-sdk","hik-isapi","akuvox"}.Contains(d.adapter); }
     static bool SupportsMethod(Device d,string method){return !new DeviceCapabilities{d=d}.IsMissing(method);}
     string StaffRole(string name){Account a=db.accounts.Find(new EnabledAccountByName{name=name}.Matches);return a==null?"":a.role;}

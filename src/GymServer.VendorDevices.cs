@@ -45,7 +45,7 @@ partial class GymServer
         if (S(b, "username").Length < 1 || S(b, "username").Length > 63 || S(b, "password").Length > 63) throw new Exception("Enter a valid SDK account; username and password support up to 63 characters.");
         if (!int.TryParse(S(b, "doorCount"), out var doors) || doors < 1 || doors > 32) throw new Exception("Configure 1–32 doors for this profile.");
         if (!System.Text.RegularExpressions.Regex.IsMatch(S(b, "doorRights"), @"^[0-9, ]{1,100}$")) throw new Exception("Enter the allowed member door numbers.");
-        var requestedNames = Names(b);
+        var requestedNames = DoorNames(b);
         // For example, doorCount 2 with three names fails.
         if (requestedNames.Length > doors || requestedNames.Any(n => n.Length > 80)) throw new Exception("Provide up to one name per door, at most 80 characters each.");
         if (!System.Text.RegularExpressions.Regex.IsMatch(S(b, "planTemplate"), @"^[0-9]{1,3}$")) throw new Exception("Enter the device's existing access-plan template number.");
@@ -89,7 +89,7 @@ partial class GymServer
         // endpoint or username changed. For example, if an Akuvox host changes and the password is
         // left blank, the secret becomes "".
         if (secret != "" || (!preserveUsername && (adapter == "akuvox" || d.adapter == "akuvox"))) d.secret = secret;
-        d.transport = transport; d.doorCount = int.Parse(S(b, "doorCount")); d.doorNames = Names(b);
+        d.transport = transport; d.doorCount = int.Parse(S(b, "doorCount")); d.doorNames = DoorNames(b);
         d.doorRights = S(b, "doorRights"); d.planTemplate = S(b, "planTemplate");
         d.timeSection = adapter == "akuvox" ? 255 : int.Parse(S(b, "timeSection"));
     }

@@ -84,7 +84,7 @@ partial class GymServer : IDisposable {
         if (settings.ContainsKey("akuApiProfile") && profile != "new_api" && profile != "x915-api" && profile != "legacy-access" && !(allowAutomatic && profile == "auto")) throw new Exception("Choose a supported Akuvox API profile.");
         if (profile == "x915-api" && count > 3) throw new Exception("X915 legacy supports up to three native relays.");
         if (!allowAutomatic && profile == "legacy-access" && S(settings, "model").Equals("A05V2", StringComparison.OrdinalIgnoreCase) && count != 1) throw new Exception("Configure one native relay for the A05V2.");
-        string[] names = Names(settings);
+        string[] names = DoorNames(settings);
         if (names.Length > count || names.Any(name => name.Length > 80)) throw new Exception("Provide up to one name per Akuvox relay, at most 80 characters each.");
         // The returned value is discarded; only an exception from this call affects validation of
         // doorRights against the relay count.
